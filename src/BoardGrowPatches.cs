@@ -275,7 +275,7 @@ internal static class PinDragPatches
         try
         {
             // The position given to PinDrag is the one already scaled by PadSpeed.
-            PinDrag.After(__instance, newLocalPosition, pad: true);
+            PinDrag.After(__instance, newLocalPosition, isLocal: true);
         }
         catch { }
     }

@@ -7,7 +7,7 @@
  * RestoreLoaded and Guard then correct the pins in their timed lists each time they run.
  */
 using BepInEx.Logging;
-using Case;
+using static Case;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -281,7 +281,7 @@ namespace SoDCaseboardExpanded {
             return new Vector2(d.x * 230f * ring, d.y * 200f * ring);
         }
 
-        internal static void After(DragCasePanel d, Vector2 screen, bool isLocal) {
+        internal static void After(DragCasePanel d, Vector2 screen, bool isLocal = false) {
             float sf = Plugin.BoardScale.Value;
             if (sf <= 1.001f || d == null || DirectOn) return;
             RectTransform rt = d.panelRect;
