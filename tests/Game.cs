@@ -30,6 +30,11 @@ static class Game
             File.WriteAllText(Cfg, "[CaseBar]\nPinKey = P\nPinModifier = LeftControl\n\n[Debug]\nDragProbe = true\n");
             IL2CPPChainloader.Instance.Load(typeof(SoDCaseboardExpanded.Plugin));
         }
+        SoDCaseboardExpanded.Plugin.SortOrder.Value = "Newest";
+        SoDCaseboardExpanded.Plugin.InvertTabScroll.Value = false;
+        SoDCaseboardExpanded.Plugin.BoardScale.Value = 3f;
+        SoDCaseboardExpanded.Plugin.OneCasePerMurder.Value = false;
+        UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject = null;
         Frames.Run(1.1f);
         return Board;
     }
