@@ -16,7 +16,7 @@ static class Game
     internal static SavedBoard Board;
     internal static string Cfg => Path.Combine(Paths.ConfigPath, "alnotra.sod.caseboardexpanded.cfg");
 
-    internal static SavedBoard Start(int cases = 3)
+    internal static SavedBoard Start(int cases = 3, System.Action<SavedBoard> setup = null)
     {
         Board?.Canvas.gameObject.SetActive(false);
         Board?.Panel.gameObject.SetActive(false);
@@ -34,7 +34,9 @@ static class Game
         SoDCaseboardExpanded.Plugin.InvertTabScroll.Value = false;
         SoDCaseboardExpanded.Plugin.BoardScale.Value = 3f;
         SoDCaseboardExpanded.Plugin.OneCasePerMurder.Value = false;
+        SoDCaseboardExpanded.Plugin.DragProbe.Value = true;
         UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject = null;
+        setup?.Invoke(Board);
         Frames.Run(1.1f);
         return Board;
     }
