@@ -156,7 +156,7 @@ public class BoardTests
         var content = b.Content.anchoredPosition;
         Frames.Run(0.5f);
         Assert.True(b.Content.anchoredPosition.x < content.x - 500);
-        Assert.Equal(pointer, Screen(pin) + grip);
+        Assert.True((pointer - Screen(pin) - grip).magnitude < 0.01f);
     }
 
     [Fact]
