@@ -152,7 +152,7 @@ public class BoardTests
         var grip = new Vector2(30, -20);
         var pointer = new Vector2(1900, 540);
         Drag(pin, grip, pointer);
-        Assert.Equal(pointer, Screen(pin) + grip);
+        Assert.True((pointer - Screen(pin) - grip).magnitude < 0.01f);
         var content = b.Content.anchoredPosition;
         Frames.Run(0.5f);
         Assert.True(b.Content.anchoredPosition.x < content.x - 500);

@@ -103,6 +103,8 @@ public class MurderTests
         Frames.Run(27f, 0.1f);
         Assert.Equal(2, Own(b).Length);
         Assert.Equal(new[] { "202" }, Answers(tagged));
+        // a case that is not current is named by the game, through a wrapper made from its pointer
+        Assert.Equal("Murder of Victim 2", tagged.name);
         Assert.Equal("sm3gm.murder:3", named.mainStoryChapter);
         Assert.Equal("New Murder Case", named.name);
     }
