@@ -71,7 +71,6 @@ namespace BepInEx.Logging
         }
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
-        public void LogError(object data) => Log("Error", data);
         public void LogDebug(object data) => Log("Debug", data);
     }
 }
@@ -135,8 +134,7 @@ namespace BepInEx.Configuration
     {
         T value;
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, description) { value = defaultValue; DefaultValue = defaultValue; }
-        public T DefaultValue { get; }
+            : base(file, definition, description) { value = defaultValue; }
         public override Type SettingType => typeof(T);
         public T Value
         {
