@@ -436,6 +436,8 @@ namespace SoDCaseboardExpanded
                 var c = panel.activeCases[i];
                 if (c == null || byCase.ContainsKey(c.Pointer)) continue;
                 if (c.caseType != Case.CaseType.Main) continue;
+                // A case MarkDuplicates renamed keeps its tag but stays out, also after a load.
+                if (c.name == DuplicateName) continue;
                 var tag = c.mainStoryChapter ?? "";
                 int id = -1;
                 // For example, a tag of Tag + "17" gives id 17. Without a tag, id stays -1 and

@@ -110,6 +110,24 @@ public class MurderTests
     }
 
     [Fact]
+    public void A_case_about_a_killer_the_game_covers_is_renamed_once_and_left_out()
+    {
+        var b = Game.Start(1);
+        var copy = b.Panel.CreateNewCase(Case.CaseType.Main, Case.CaseStatus.ARCHIVED, false, "Whoever");
+        copy.mainStoryChapter = "sm3gm.murder:3";
+        copy.resolveQuestions.Add(new Case.ResolveQuestion { inputType = Case.InputType.ID });
+        int found = Game.Logged("found case"), renamed = Game.Logged("renamed for closing");
+        var first = Murder(1);
+        var again = Murder(3);
+        again.murderer = first.murderer;
+        Scene(b, new[] { first }, again);
+        Frames.Run(60f, 0.1f);
+        Assert.Equal("Duplicate case, close me", copy.name);
+        Assert.Equal(found + 1, Game.Logged("found case"));
+        Assert.Equal(renamed + 1, Game.Logged("renamed for closing"));
+    }
+
+    [Fact]
     public void Solving_the_own_case_finishes_its_murder_and_leaves_the_main_case()
     {
         var b = Game.Start(1);
