@@ -198,12 +198,14 @@ public class PinnedItemController : MonoBehaviour
     public void OnPointerDown(PointerEventData eventData) => dragController?.OnPointerDown(eventData);
     public void OnDrag(PointerEventData eventData) => dragController?.OnDrag(eventData);
     public void OnPointerUp(PointerEventData eventData) => isDragging = false;
-    public void OnEndDrag(PointerEventData eventData)
+    public void OnEndDrag(PointerEventData eventData) => Drop();
+    /// <summary>A pad drop ends the drag itself, without OnEndDrag.</summary>
+    public void ForcePointerUp() => Drop();
+    void Drop()
     {
         isDragging = false;
         if (caseElement != null) caseElement.v = rect.anchoredPosition;
     }
-    public void ForcePointerUp() => OnEndDrag(null);
     public void OnMoveThis() => isDragging = true;
     public void ForceDrag() => isDragging = true;
     public void ForceCancelDrag() => isDragging = false;

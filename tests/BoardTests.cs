@@ -187,9 +187,10 @@ public class BoardTests
     {
         var b = Game.Start();
         var pin = b.Panel.spawnedPins[3];
-        int before = Game.Logged("[DRAG] +");
+        int before = Game.Logged("[DRAG] +"), dropped = Game.Logged("[DRAG] dropped");
         Drag(pin, Vector2.zero, Screen(pin) + new Vector2(100, 0));
         pin.ForcePointerUp();
+        Assert.Equal(dropped + 1, Game.Logged("[DRAG] dropped"));
         Frames.Run(3.2f);
         Assert.Equal(before + 4, Game.Logged("[DRAG] +"));
         foreach (var mark in new[] { "+0.05s", "+0.3s", "+1s", "+3s" })
