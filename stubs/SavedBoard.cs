@@ -64,7 +64,8 @@ public class SavedBoard
         b.Scroll.content = b.Content; b.Scroll.viewport = b.Window;
         b.BG = Part("BG", b.Content, 4000, 3000);
         b.BG.gameObject.AddComponent<Image>();
-        b.Strings = Part("Strings", b.Content, 4000, 3000);
+        b.Strings = Part("Strings", b.Content, 0, 0);
+        b.Strings.anchorMin = Vector2.zero; b.Strings.anchorMax = Vector2.one;
         b.CorkBoard = Part("CorkBoard", b.Content, 4000, 3000);
         b.Pinned = Part("Pinned", b.Content, 4000, 3000);
 

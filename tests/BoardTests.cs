@@ -31,9 +31,10 @@ public class BoardTests
         Assert.Equal(new Vector2(12000, 9000), b.Pinned.sizeDelta);
         Assert.Equal(0.1f, b.Zoom.zoomLimit.x, 4);
         Assert.Equal(new Vector2(2000, 1500), PinDrag.Edge);
-        // the string between (-600, 400) and (-200, 400), anchored to the left of a 4000 wide part:
-        // 2000 from the left edge to the middle, plus the added half-width 4000
-        Assert.Equal(new Vector2(-400 + 2000 + 4000, 400), b.String.transform.anchoredPosition);
+        // the string, anchored to the left of the Strings layer that grew with the board, still lies
+        // midway between its two pins before anything redraws it
+        var pins = b.Panel.spawnedPins;
+        Assert.Equal((Screen(pins[0]) + Screen(pins[1])) / 2, (Vector2)b.String.transform.position);
     }
 
     [Fact]
