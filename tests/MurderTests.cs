@@ -46,6 +46,15 @@ public class MurderTests
     static Case[] Own(SavedBoard b) => b.Panel.activeCases.Where(c => c.caseType == Case.CaseType.Main).ToArray();
     static string[] Answers(Case c) => c.resolveQuestions.First(q => q.inputType == Case.InputType.ID).correctAnswers.ToArray();
 
+    // A case kept in a save, tagged for the given murder.
+    static Case Saved(SavedBoard b, int murder)
+    {
+        var c = b.Panel.CreateNewCase(Case.CaseType.Main, Case.CaseStatus.ARCHIVED, false, "Whoever");
+        c.mainStoryChapter = "sm3gm.murder:" + murder;
+        c.resolveQuestions.Add(new Case.ResolveQuestion { inputType = Case.InputType.ID });
+        return c;
+    }
+
     static Case Opened(SavedBoard b)
     {
         for (int i = 0; i < 400 && Own(b).Length == 0; i++) Frames.Step(0.1f);
@@ -95,9 +104,7 @@ public class MurderTests
     public void Cases_are_found_again_after_a_load_by_tag_and_by_name()
     {
         var b = Game.Start(1);
-        var tagged = b.Panel.CreateNewCase(Case.CaseType.Main, Case.CaseStatus.ARCHIVED, false, "Whoever");
-        tagged.mainStoryChapter = "sm3gm.murder:2";
-        tagged.resolveQuestions.Add(new Case.ResolveQuestion { inputType = Case.InputType.ID });
+        var tagged = Saved(b, 2);
         var named = b.Panel.CreateNewCase(Case.CaseType.Main, Case.CaseStatus.CURRENT_CASE, false, "Murder of Victim 3");
         Scene(b, new[] { Murder(1) }, Murder(2), Murder(3));
         Frames.Run(27f, 0.1f);
@@ -113,9 +120,7 @@ public class MurderTests
     public void A_case_about_a_killer_the_game_covers_is_renamed_once_and_left_out()
     {
         var b = Game.Start(1);
-        var copy = b.Panel.CreateNewCase(Case.CaseType.Main, Case.CaseStatus.ARCHIVED, false, "Whoever");
-        copy.mainStoryChapter = "sm3gm.murder:3";
-        copy.resolveQuestions.Add(new Case.ResolveQuestion { inputType = Case.InputType.ID });
+        var copy = Saved(b, 3);
         int found = Game.Logged("found case"), renamed = Game.Logged("renamed for closing");
         var first = Murder(1);
         var again = Murder(3);
