@@ -117,7 +117,8 @@ internal static class PinDrag
     internal static void Placed(PinnedItemController pic, Vector2 newPos)
     {
         float scale = Plugin.BoardScale.Value;
-        if (scale <= 1.001f || pic == null || pic.rect == null || !Past(newPos)) return;
+        if (scale <= 1.001f || pic == null || pic.rect == null) return;
+        if (!Past(newPos)) { outside.Remove(pic.rect.Pointer); return; }
         var lim = Edge * scale;
         var keep = new Vector2(Mathf.Clamp(newPos.x, -lim.x, lim.x),
                                Mathf.Clamp(newPos.y, -lim.y, lim.y));

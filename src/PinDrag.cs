@@ -217,8 +217,10 @@ namespace SoDCaseboardExpanded {
         // a place the game asked for past the old edge is held there
         internal static void Placed(PinnedItemController pic, Vector2 newPos) {
             float s = Plugin.BoardScale.Value;
-            // Only places past the old edge are taken; a place inside is left to the game.
-            if (s <= 1.001f || pic == null || pic.rect == null || !Past(newPos)) return;
+            // Only places past the old edge are taken; a place inside is left to the game and
+            // drops any old held place, so the pin is no longer pulled back out.
+            if (s <= 1.001f || pic == null || pic.rect == null) return;
+            if (!Past(newPos)) { outside.Remove(pic.rect.Pointer); return; }
             Vector2 mx = Max(s);
             // Clamped to the bound that Max gives for the current board scale.
             Vector2 dest = new Vector2(Mathf.Clamp(newPos.x, -mx.x, mx.x), Mathf.Clamp(newPos.y, -mx.y, mx.y));

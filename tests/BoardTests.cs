@@ -86,6 +86,11 @@ public class BoardTests
         Frames.Step();
         Assert.Equal(new Vector2(-6000, 400), pin.rect.anchoredPosition);
 
+        // the game sets it inside the old frame: a later move keeps it there
+        pin.SetPostion(new Vector2(300, 200));
+        pin.OnMoveThis();
+        Assert.Equal(new Vector2(300, 200), pin.rect.anchoredPosition);
+
         // a pin inside the old frame is the game's to move
         var other = b.Panel.spawnedPins[1];
         other.SetPostion(new Vector2(500, 500));
