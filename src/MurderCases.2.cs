@@ -221,6 +221,12 @@ namespace SoDCaseboardExpanded
                     Log("case '" + c.name + "' was tagged finished but is not handed in: tag removed");
                 }
             }
+            // a case that was closed is let go: not written to, and its murder gets a case again
+            HashSet<IntPtr> open = new HashSet<IntPtr>();
+            for (int i = 0; i < panel.activeCases.Count; i++)
+                if (panel.activeCases[i] != null) open.Add(panel.activeCases[i].Pointer);
+            foreach (IntPtr p in new List<IntPtr>(byCase.Keys))
+                if (!open.Contains(p)) byCase.Remove(p);
 
             for (int i = 0; i < panel.activeCases.Count; i++)
             {

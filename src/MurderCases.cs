@@ -430,6 +430,13 @@ namespace SoDCaseboardExpanded
                     Log("case '" + Shown(c) + "' was tagged finished but is not handed in: tag removed");
                 }
             }
+            // A case the player has closed is no longer open: it is let go, so it is not written
+            // to and its murder can get a case again.
+            var open = new HashSet<nint>();
+            for (int i = 0; i < panel.activeCases.Count; i++)
+                if (panel.activeCases[i] != null) open.Add(panel.activeCases[i].Pointer);
+            foreach (var p in new List<nint>(byCase.Keys))
+                if (!open.Contains(p)) byCase.Remove(p);
             // Runs on every pass, so cases that appear after load are linked too.
             for (int i = 0; i < panel.activeCases.Count; i++)
             {

@@ -77,6 +77,21 @@ public class MurderTests
     }
 
     [Fact]
+    public void A_closed_case_is_let_go_and_its_murder_gets_a_new_one()
+    {
+        var b = Game.Start(1);
+        Scene(b, new[] { Murder(1) }, Murder(2));
+        var closed = Opened(b);
+        closed.caseStatus = Case.CaseStatus.CLOSED;
+        b.Panel.activeCases.Remove(closed);
+        var again = Opened(b);
+        Frames.Run(16f, 0.1f);
+        Assert.NotSame(closed, again);
+        Assert.Equal("sm3gm.murder:2", again.mainStoryChapter);
+        Assert.Equal("New Murder Case", closed.name);
+    }
+
+    [Fact]
     public void Messages_are_held_back_while_a_case_opens()
     {
         var b = Game.Start(1);
