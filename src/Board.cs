@@ -218,7 +218,7 @@ internal static class PinDrag
         p = new Vector2(Mathf.Clamp(p.x, -lim.x, lim.x), Mathf.Clamp(p.y, -lim.y, lim.y));
         if ((p - cur).sqrMagnitude < 0.25f) return;
         rt.anchoredPosition = p;
-        outside[rt.Pointer] = p;
+        if (Past(p)) outside[rt.Pointer] = p; else outside.Remove(rt.Pointer);
         Store(d.itemController, p);
         RedrawStrings(rt);
         if (moved++ % 60 == 0)

@@ -324,6 +324,7 @@ namespace SoDCaseboardExpanded
                 if (!m.victimSiteIsStreet
                     && CityData.Instance.addressDictionary.TryGetValue(m.victimSiteID, out NewAddress site))
                     mc.currentVictimSite = site;
+                else mc.currentVictimSite = m.victim?.death?.GetDeathLocation();
             }
             catch { }
             if (c != null) mc.currentActiveCase = c;

@@ -776,11 +776,12 @@ namespace SoDCaseboardExpanded
             mc.chosenMO = m.mo;
             try
             {
-                // When the site is a street or not found, currentVictimSite keeps its previous
-                // value.
+                // When the site is a street or not found, currentVictimSite is where the victim
+                // died, not the previous murder's site.
                 if (!m.victimSiteIsStreet
                     && CityData.Instance.addressDictionary.TryGetValue(m.victimSiteID, out var site))
                     mc.currentVictimSite = site;
+                else mc.currentVictimSite = m.victim?.death?.GetDeathLocation();
             }
             catch { }
             // Without a case, currentActiveCase is left as it is.

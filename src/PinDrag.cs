@@ -320,7 +320,8 @@ namespace SoDCaseboardExpanded {
             // a pin at rest.
             if ((dest - now).sqrMagnitude < .25f) return;
             rt.anchoredPosition = dest;
-            outside[rt.Pointer] = dest;
+            // A pin dragged in off the old edge is the game's again; only a place past it is held.
+            if (Past(dest)) outside[rt.Pointer] = dest; else outside.Remove(rt.Pointer);
             if (d.itemController != null) Watch(d.itemController);
             Store(d.itemController, dest);
             Strings(d.itemController, rt);
