@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 
 namespace SoDCaseboardExpanded;

@@ -7,7 +7,6 @@
  * the PinDrag drop calls. EdgePan reads what the cursor prefix armed and scrolls the board each
  * Tick, and ZoomWatch collects every ZoomContent as it wakes.
  */
-using System;
 using HarmonyLib;
 using UnityEngine;
 

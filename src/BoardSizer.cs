@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Il2CppInterop.Runtime;
 using UnityEngine;
 using UnityEngine.UI;
 using RT = UnityEngine.RectTransform;

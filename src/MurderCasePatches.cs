@@ -8,16 +8,8 @@
  * while a case is being opened.
  */
 using System;
-using System.Collections.Generic;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes;
-using Il2CppSystem.Collections.Generic;
 using UnityEngine;
-using BepInEx.Logging;
-using BepInEx.Configuration;
-using BepInEx.Core.Logging.Interpolation;
-using UnityEngine.UI;
-using UnityEngine.EventSystems;
 
 namespace SoDCaseboardExpanded
 {

@@ -10,9 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
-using BepInEx.Bootstrap;
 using BepInEx.Unity.IL2CPP;
-using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
 
 namespace SoDCaseboardExpanded

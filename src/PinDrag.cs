@@ -6,7 +6,6 @@
  * runs BeforeDown, then Begin, then After or Direct on each step. A load runs Loading per pin;
  * RestoreLoaded and Guard then correct the pins in their timed lists each time they run.
  */
-using BepInEx.Logging;
 using static Case;
 using System;
 using System.Collections.Generic;

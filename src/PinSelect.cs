@@ -8,13 +8,9 @@
  * onto the target before unpinning the original, then clears the selection.
  */
 using System;
-using System.Collections.Generic;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes;
-using Il2CppSystem.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using BepInEx.Logging;
 using BepInEx.Configuration;
 using UnityEngine.EventSystems;
 

@@ -48,12 +48,6 @@ namespace BepInEx.Bootstrap
     }
 }
 
-namespace BepInEx.Core.Logging.Interpolation
-{
-    /// <summary>Named by a using in the plug-in; its logging takes plain strings here.</summary>
-    public struct BepInExInfoLogInterpolatedStringHandler { }
-}
-
 namespace BepInEx.Logging
 {
     public class ManualLogSource

@@ -38,22 +38,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
     }
 }
 
-namespace Il2CppInterop.Runtime
-{
-    public static class Il2CppType
-    {
-        public static Il2CppSystem.Type Of<T>() => new Il2CppSystem.Type(typeof(T).Name);
-    }
-}
-
-namespace Il2CppInterop.Runtime.Injection
-{
-    public static class ClassInjector
-    {
-        public static void RegisterTypeInIl2Cpp<T>() { }
-    }
-}
-
 namespace Il2CppSystem
 {
     public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
