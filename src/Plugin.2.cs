@@ -74,14 +74,14 @@ public sealed class Plugin : BasePlugin
 public class Keeper : MonoBehaviour
 {
     static int murderErr;
-    static void L2(Exception e) { if (murderErr++ < 5) Plugin.L.LogWarning("[MURDERS] " + e); }
+    static void LogMurderError(Exception e) { if (murderErr++ < 5) Plugin.L.LogWarning("[MURDERS] " + e); }
 
     public Keeper(IntPtr ptr) : base(ptr) { }
 
     void Update()
     {
         try { JobWatch.Tick(); } catch { }
-        try { MurderCases.Tick(); } catch (Exception e) { L2(e); }
+        try { MurderCases.Tick(); } catch (Exception e) { LogMurderError(e); }
         try { if (InterfaceController.Instance != null && InterfaceController.Instance.desktopMode) CaseBar.Tick(CasePanelController.Instance); }
         catch (Exception e) { CaseBar.Fail(e); }
         if (Time.unscaledTime < next) return;

@@ -115,7 +115,7 @@ namespace SoDCaseboardExpanded
         /// Only the first five murder errors are logged. The counter keeps rising, so later errors
         /// are dropped silently.
         /// </summary>
-        static void L2(Exception e)
+        static void LogMurderError(Exception e)
         {
             if (murderErr++ < 5) Plugin.L.LogWarning("[MURDERS] " + e);
         }
@@ -125,7 +125,7 @@ namespace SoDCaseboardExpanded
             // Job-watch errors are swallowed without logging, so one bad case does not stop the
             // rest of Update.
             try { JobWatch.Tick(); } catch { }
-            try { MurderCases.Tick(); } catch (Exception e) { L2(e); }
+            try { MurderCases.Tick(); } catch (Exception e) { LogMurderError(e); }
             try
             {
                 // The case bar and pin selection tick only while the game is in desktop mode. An
