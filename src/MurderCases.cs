@@ -501,7 +501,6 @@ namespace SoDCaseboardExpanded
         {
             // Enter runs before the case is made, so everything the game does while creating it
             // sees only this murder.
-            var name = CaseName(m);
             Case c = null;
             Enter(m, null);
             Creating = true;

@@ -117,10 +117,9 @@ namespace SoDCaseboardExpanded {
             RestoreOne(d.itemController);
             // a pin that is carried again is not waiting for a load restore
             Forget(d.itemController);
-            RectTransform g = d.panelRect;
+            RectTransform rt = d.panelRect;
             // Falls back to the item's rect when the panel rect reference is null.
-            if (ReferenceEquals(g, null)) g = d.itemController?.rect;
-            RectTransform rt = g;
+            if (ReferenceEquals(rt, null)) rt = d.itemController?.rect;
             if (rt == null) return;
             grabbedRect = rt;
             grabbedAt = rt.anchoredPosition;
@@ -168,9 +167,8 @@ namespace SoDCaseboardExpanded {
             var sel = InterfaceController.Instance != null ? InterfaceController.Instance.selectedPinned : null;
             // With one or no selected pin, only the dropped pin is written.
             if (sel == null || sel.Count < 2) return;
-            var list = sel;
-            for (int i = 0; i < list.Count; i++) {
-                var pic = list[i];
+            for (int i = 0; i < sel.Count; i++) {
+                var pic = sel[i];
                 if (pic != null && pic.rect != null) Store(pic, pic.rect.anchoredPosition);
             }
         }
