@@ -93,7 +93,7 @@ internal static class CarryProbe
             }
             catch (Exception e) { Plugin.L.LogWarning($"[CARRY] {t.Name}.{m}: {e.Message}"); }
         }
-        Write($"=== Caseboard Expanded 1.4.33 carry probe, {ok} of {Targets.Length} hooks, {DateTime.Now:yyyy-MM-dd HH:mm} ===");
+        Write($"=== Caseboard Expanded {Plugin.VER} carry probe, {ok} of {Targets.Length} hooks, {DateTime.Now:yyyy-MM-dd HH:mm} ===");
         Plugin.L.LogInfo($"[CARRY] probe on, {ok} of {Targets.Length} hooks, writing to caseboard-carry-finds.log");
     }
 

@@ -419,12 +419,12 @@ namespace SoDCaseboardExpanded
                     var c = panel.activeCases[i];
                     // Only main-type, unsolved cases with a name are checked.
                     if (c == null || c.caseType != Case.CaseType.Main || c.isSolved || c.name == null) continue;
-                    if (!c.name.EndsWith(" (finished)")) continue;
+                    if (!c.name.EndsWith(Failed.DoneTag)) continue;
                     var tagged = c.mainStoryChapter ?? "";
                     if (!tagged.StartsWith(Tag)) continue;
                     // Strips the suffix; for example "New Murder Case (finished)" becomes "New
                     // Murder Case".
-                    c.name = c.name.Substring(0, c.name.Length - " (finished)".Length);
+                    c.name = c.name.Substring(0, c.name.Length - Failed.DoneTag.Length);
                     Log("case '" + Shown(c) + "' was tagged finished but is not handed in: tag removed");
                 }
             }
@@ -871,9 +871,9 @@ namespace SoDCaseboardExpanded
                     return;
                 }
                 // Already marked, so the suffix is never added twice.
-                if (c.name != null && c.name.EndsWith(" (finished)")) return;
+                if (c.name != null && c.name.EndsWith(Failed.DoneTag)) return;
                 // A case with no name becomes "New Murder Case (finished)".
-                c.name = (c.name ?? NewName) + " (finished)";
+                c.name = (c.name ?? NewName) + Failed.DoneTag;
                 // The case's button is repainted so the new name shows at once.
                 var spawned = CasePanelController.Instance?.spawnedCaseButtons;
                 for (int i = 0; spawned != null && i < spawned.Count; i++)
