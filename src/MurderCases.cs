@@ -97,8 +97,8 @@ namespace SoDCaseboardExpanded
         /// </summary>
         private static float playingSince = -1f;
         /// <summary>
-        /// Cached result of MotivesSplits: -1 means not checked yet, 0 off, 1 on. No shown code
-        /// sets it back to -1, so the check runs once per process.
+        /// Cached result of MotivesSplits: -1 means not checked yet, 0 off, 1 on. Nothing sets it
+        /// back to -1, so the check runs once per process.
         /// </summary>
         private static int motivesSplit = -1;
 
